@@ -145,7 +145,7 @@ namespace RepoMapFix
                     // Hidden on the full map, but the override asks the minimap view to enable it.
                     // Here overrides must not be null.
                     spriteRenderer.enabled = false;
-                    overrides.Add(new MinimapView.RendererOverride(spriteRenderer, enable: true));
+                    overrides.Add(new MinimapView.RendererOverride(spriteRenderer, enabled: true));
                 }
             }
 
