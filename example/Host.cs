@@ -18,7 +18,7 @@ namespace Example
     /// </summary>
     public sealed class Host : IDisposable
     {
-        private static readonly string[] LevelWords = { "screen", "layer", "module", "player", "teammate", "extraction", "wall" };
+        private static readonly string[] LevelWords = { "layer", "module", "player", "teammate", "extraction", "wall" };
         private static readonly Quaternion Flat = Quaternion.Euler(90f, 0f, 0f);
 
         private readonly Assembly _mods;
@@ -60,7 +60,12 @@ namespace Example
                     continue;
                 }
 
-                if (!_levelDone && LevelWords.Contains(words[0]))
+                if (words[0] == "screen")
+                {
+                    Screen.width = int.Parse(words[1]);
+                    Screen.height = int.Parse(words[2]);
+                }
+                else if (!_levelDone && LevelWords.Contains(words[0]))
                 {
                     Build(words);
                 }
@@ -74,13 +79,6 @@ namespace Example
 
         private void Build(string[] words)
         {
-            if (words[0] == "screen")
-            {
-                Screen.width = int.Parse(words[1]);
-                Screen.height = int.Parse(words[2]);
-                return;
-            }
-
             EnsureLevel();
             switch (words[0])
             {

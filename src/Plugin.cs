@@ -403,11 +403,11 @@ namespace RepoMapFix
 
         void UpdateInput()
         {
+            HandleRoomMarkRequest();
             HandleKeyCapture();
             HandleDebugPhrase();
             HandleLanguageRefresh();
             ReportScreenChange();
-            HandleRoomMarkRequest();
             if (_debugUnlocked.Value && Input.GetKeyDown(_diagnosticsKey.Value))
             {
                 Diagnostics.Dump(Logger, _view, _markers, _fullMap, _diagnosticsPath.Value);
