@@ -158,12 +158,13 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private static Texture2D _white;
+        private Color32[] _pixels;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            pixels = new Color32[width * height];
+            _pixels = new Color32[width * height];
         }
 
         public static Texture2D whiteTexture
@@ -186,10 +187,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The pixels the texture was given.</summary>
-        public Color32[] pixels { get; private set; }
-
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
+        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
