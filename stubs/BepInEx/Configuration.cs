@@ -26,8 +26,6 @@ namespace BepInEx.Configuration
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
 
         public override int GetHashCode() => (Section, Key).GetHashCode();
-
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription

@@ -115,10 +115,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -128,8 +124,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
