@@ -311,7 +311,7 @@ namespace Example
             var mate = Child(_level.transform, "Teammate " + words[1]).AddComponent<PlayerAvatar>();
             mate.transform.position = Position(words, 2);
             mate.playerCosmetics = mate.gameObject.AddComponent<PlayerCosmetics>();
-            var hex = words[5].TrimStart('#');
+            var hex = words[5];
             MetaManager.instance.colors.Add(new PlayerColor
             {
                 color = new Color(Convert.ToInt32(hex.Substring(0, 2), 16) / 255f, Convert.ToInt32(hex.Substring(2, 2), 16) / 255f, Convert.ToInt32(hex.Substring(4, 2), 16) / 255f),
