@@ -279,7 +279,7 @@ namespace RepoMapFix
             MigrateToScreenRelativeSizes(legacyPreset);
 
             Log = Logger;
-            if (_logMirror.Start(_diagnosticsPath.Value))
+            if (_logMirror.Start(string.IsNullOrEmpty(_diagnosticsPath.Value) ? null : System.IO.Path.GetDirectoryName(_diagnosticsPath.Value)))
             {
                 Logger.LogInfo("ログを書き写します: " + _logMirror.Path);
             }
@@ -802,7 +802,7 @@ namespace RepoMapFix
         void HandleRoomMarkRequest()
         {
             // While a new key is being captured, that key press must not also toggle a mark.
-            if (!_roomMarkEnabled.Value || _roomMarkKeyCapture.Value)
+            if (!_modEnabled.Value || !_roomMarkEnabled.Value || _roomMarkKeyCapture.Value)
             {
                 return;
             }

@@ -1,4 +1,5 @@
 using System.Linq;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
@@ -180,6 +181,15 @@ namespace RepoMapFix.Tests
             Assert.Contains("Extraction Point 1: inactive=RGBA(1.000, 0.500, 0.000, 1.000) active=RGBA(0.200, 1.000, 0.200, 1.000) used=RGBA(0.400, 0.400, 0.400, 1.000)", game.Host.Screenshot());
             Assert.Equal(new Vector2(-20f, -20f), HaulUI.instance.showPosition);
             Assert.Equal(200, MapCamera.targetTexture.width);
+
+            // While off, the mark key neither marks nor sends; switched on again, it does both.
+            game.Play("key C");
+            Assert.Empty(Game.Named<Transform>("RepoMapFix Room Mark"));
+            Assert.Single(PhotonNetwork.SentEvents);
+
+            game.Play("set 全般 有効 true", "frames 1", "key C");
+            Assert.NotEmpty(Game.Named<Transform>("RepoMapFix Room Mark"));
+            Assert.Equal(new object[] { 0f, 0f, 0f, true }, PhotonNetwork.SentEvents.Last().Content);
         }
 
         [Fact]

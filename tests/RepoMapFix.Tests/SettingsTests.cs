@@ -132,6 +132,14 @@ namespace RepoMapFix.Tests
             Assert.Contains("--- Minimap Camera (self) ---", File.ReadAllText("reports/map.txt"));
             Assert.Contains(game.Log, l => l.StartsWith("Info: \n========== RepoMapFix Diagnostics"));
             Assert.Contains("Info: 診断内容を書き出しました: reports/map.txt", game.Log);
+
+            // Started again with that setting, the log is mirrored beside the report and the report is still written.
+            File.Delete("reports/map.txt");
+            game.Start();
+            game.PlayLevel("key F10");
+
+            Assert.Single(Directory.GetFiles("reports", "MiniMapAndMapPlus-*.log"));
+            Assert.Contains("========== RepoMapFix Diagnostics ==========", File.ReadAllText("reports/map.txt"));
         }
 
         [Fact]
