@@ -35,13 +35,9 @@ namespace RepoMapFix
             var paintActive = MapPalette.TryResolve(activeChoice, out var active);
             var paintUsed = MapPalette.TryResolve(usedChoice, out var used);
 
-            // When none of the three choices resolves, there is nothing to paint, so any colours
-            // changed earlier are put back.
-            if (!paintInactive && !paintActive && !paintUsed)
-            {
-                Restore();
-                return;
-            }
+            // Colours changed earlier are put back first, so a state whose choice no longer
+            // resolves shows the game's own colour again; the others are painted anew below.
+            Restore();
 
             foreach (var point in Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None))
             {

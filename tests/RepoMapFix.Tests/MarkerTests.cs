@@ -112,6 +112,11 @@ namespace RepoMapFix.Tests
             Assert.Contains("Extraction Point 3: inactive=RGBA(1.000, 0.830, 0.000, 1.000) active=RGBA(0.000, 0.800, 0.850, 1.000) used=RGBA(0.850, 0.090, 0.090, 1.000)", game.Host.Screenshot());
             var tile = Game.Named<Renderer>("Mesh").First();
             Assert.Equal(tile.sharedMaterial.GetColor("_Color"), tile.sharedMaterial.GetColor("_EmissionColor"));
+
+            // Set back to the game's own colour, that state shows it again at the next refresh; the others keep theirs.
+            game.Play("set 納品場所の色 納品済み 標準のまま", "frames 70");
+
+            Assert.Contains("Extraction Point 3: inactive=RGBA(1.000, 0.830, 0.000, 1.000) active=RGBA(0.000, 0.800, 0.850, 1.000) used=RGBA(0.400, 0.400, 0.400, 1.000)", game.Host.Screenshot());
         }
 
         [Fact]
