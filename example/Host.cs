@@ -30,6 +30,7 @@ namespace Example
         private GameObject _level;
         private GameObject _mapRoot;
         private PlayerAvatar _player;
+        private float _minimapRenderTime = -1f;
 
         public Host(bool mods)
         {
@@ -149,6 +150,9 @@ namespace Example
                         Code = 173,
                         CustomData = new object[] { Number(words[1]), Number(words[2]), Number(words[3]), bool.Parse(words[4]) },
                     });
+                    break;
+                case "chat":
+                    SemiFunc.TextInputActive = words[1] == "open";
                     break;
                 case "leave":
                     SemiFunc.LevelRunning = false;
@@ -376,6 +380,7 @@ namespace Example
                 return;
             }
 
+            _minimapRenderTime = Time.time;
             _inMinimap.Clear();
             foreach (var renderer in _mapRoot.GetComponentsInChildren<Renderer>(true))
             {
@@ -410,7 +415,7 @@ namespace Example
             {
                 var state = State(renderer);
                 text.Append($"{Path(renderer.transform)} pos={renderer.transform.position} {state}");
-                if (_inMinimap.TryGetValue(renderer, out var minimap) && minimap != state)
+                if (_minimapRenderTime == Time.time && _inMinimap.TryGetValue(renderer, out var minimap) && minimap != state)
                 {
                     text.Append(" | in minimap: " + minimap);
                 }
@@ -460,6 +465,7 @@ namespace Example
             PhotonNetwork.CurrentRoom = null;
             PhotonNetwork.SentEvents.Clear();
             SemiFunc.LevelRunning = false;
+            SemiFunc.TextInputActive = false;
         }
     }
 }

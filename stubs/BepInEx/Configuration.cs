@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
@@ -107,8 +108,27 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => ConfigFile.Serialize(BoxedValue);
 
-        /// <summary>Sets the value from its text in the file: enums by name, numbers in the invariant culture.</summary>
-        public void SetSerializedValue(string value) => BoxedValue = ConfigFile.Deserialize(value, SettingType);
+        /// <summary>
+        /// Sets the value from its text in the file: enums by name, numbers in the invariant culture. Text that cannot
+        /// be read keeps the value, with a warning.
+        /// </summary>
+        public void SetSerializedValue(string value)
+        {
+            object parsed;
+            try
+            {
+                parsed = ConfigFile.Deserialize(value, SettingType);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
+            {
+                Log.LogWarning($"[{Definition.Section}] {Definition.Key}: \"{value}\" is not a {SettingType.Name}; it stays {GetSerializedValue()} ({e.Message})");
+                return;
+            }
+
+            BoxedValue = parsed;
+        }
+
+        private static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -203,11 +223,8 @@ namespace BepInEx.Configuration
                 _loading = true;
                 try
                 {
-                    entry.SetSerializedValue(_orphans[stored].Value);
-                }
-                catch (Exception)
-                {
                     // A stored text that cannot be read leaves the default in place.
+                    entry.SetSerializedValue(_orphans[stored].Value);
                 }
                 finally
                 {

@@ -1,5 +1,6 @@
 // Stand-in for the game's map classes: the map, its floors, the map player and what is drawn on them.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Map : MonoBehaviour
@@ -37,13 +38,13 @@ public class Map : MonoBehaviour
 
     public void ActiveSet(bool active) => Active = active;
 
-    /// <summary>The floor whose band holds the world height.</summary>
+    /// <summary>The highest floor whose band holds the world height (the lowest floor below them all).</summary>
     public MapLayer GetLayerParent(float height)
     {
         MapLayer found = null;
-        foreach (var layer in Layers)
+        foreach (var layer in Layers.OrderBy(l => l.layer))
         {
-            if (found == null || (layer.layer * FloorHeight <= height && layer.layer > found.layer))
+            if (found == null || layer.layer * FloorHeight <= height)
             {
                 found = layer;
             }
