@@ -52,9 +52,12 @@ namespace RepoMapFix
             {
                 logger.LogWarning("設定画面の英語表示を用意できませんでした（日本語表示のまま動作します）: " + e.Message);
             }
-            // Called outside the try, so an exception while patching display names still lets the
-            // option-list patch run.
-            TryPatchSliderOptions(harmony, logger);
+            finally
+            {
+                // Called in finally, so an early return or an exception while patching display
+                // names still lets the option-list patch run.
+                TryPatchSliderOptions(harmony, logger);
+            }
         }
 
         private static void TryPatchSliderOptions(Harmony harmony, ManualLogSource logger)

@@ -106,9 +106,9 @@ namespace RepoMapFix
                 if (kv.Key == null || kv.Value == null) _stale.Add(kv.Key);
             foreach (var key in _stale)
             {
-                // A key that was destroyed on the Unity side compares as null, so its marker is
-                // not destroyed here. The dictionary entry is still removed.
-                if (key != null && _markers.TryGetValue(key, out var obj) && obj != null) Object.Destroy(obj);
+                // A key that was destroyed on the Unity side compares as null, but the lookup
+                // still finds its entry, so its marker is destroyed with it.
+                if (_markers.TryGetValue(key, out var obj) && obj != null) Object.Destroy(obj);
                 _markers.Remove(key);
             }
         }

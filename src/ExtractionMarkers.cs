@@ -156,7 +156,7 @@ namespace RepoMapFix
             }
             foreach (ExtractionPoint point in _stale)
             {
-                if (point != null && _markers.TryGetValue(point, out Marker marker) && marker.Root != null)
+                if (_markers.TryGetValue(point, out Marker marker) && marker.Root != null)
                 {
                     Object.Destroy(marker.Root);
                 }

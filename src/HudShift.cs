@@ -71,9 +71,11 @@ namespace RepoMapFix
                 if (target.IsLeft == isLeft && target.Ui == null)
                 {
                     // The loop has to stop after Remove, because changing a list while iterating
-                    // it throws. Only one lost entry is removed per call.
+                    // it throws. The search then starts again, so a panel tracked behind the lost
+                    // entry is still found.
                     _targets.Remove(target);
-                    break;
+                    Track(ui, isLeft);
+                    return;
                 }
             }
 

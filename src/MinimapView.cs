@@ -55,6 +55,7 @@ internal sealed class MinimapView
     private Transform _rig;
     private Camera _camera;
     private readonly List<Renderer> _sharedBackdrop = new List<Renderer>();
+    private readonly List<Renderer> _hiddenBackdrop = new List<Renderer>();
     private Color? _backdropColor;
     private RenderTexture _texture;
     private int _appliedResolution;
@@ -262,14 +263,15 @@ internal sealed class MinimapView
 
         var cameraObject = new GameObject("Minimap Camera");
         cameraObject.transform.SetParent(_rig, false);
-        // Only the height of the map camera is copied; X and Z stay zero so the camera sits over
-        // the rig's centre.
-        cameraObject.transform.localPosition = new Vector3(0f, mapCamera.transform.localPosition.y, 0f);
 
         _camera = cameraObject.AddComponent<Camera>();
         _camera.CopyFrom(mapCamera);
-        // The rotation is set after CopyFrom, and the target and rect are reset, so the copy
-        // renders full-frame into its own texture.
+        // Only the height of the map camera is copied; X and Z stay zero so the camera sits over
+        // the rig's centre.
+        cameraObject.transform.localPosition = new Vector3(0f, mapCamera.transform.localPosition.y, 0f);
+        // The position and rotation are set after CopyFrom, which also copies the map camera's
+        // transform, and the target and rect are reset, so the copy renders full-frame into its
+        // own texture.
         cameraObject.transform.localRotation = LookDown;
         _camera.targetTexture = null;
         _camera.rect = new Rect(0f, 0f, 1f, 1f);
@@ -314,9 +316,11 @@ internal sealed class MinimapView
             copy.transform.rotation = Quaternion.identity;
             foreach (var copyRenderer in copy.GetComponentsInChildren<Renderer>(true))
             {
+                // The size is read before the copy is switched off, because a disabled renderer
+                // reports empty bounds.
+                var backdropSize = copyRenderer.bounds.size;
                 // Copies stay off outside the minimap render, so the main map is not drawn twice.
                 copyRenderer.enabled = false;
-                var backdropSize = copyRenderer.bounds.size;
                 _ownBackdrop.Add(copyRenderer);
                 _ownBackdropScales.Add(copyRenderer.transform.localScale);
                 _ownBackdropSizes.Add(Mathf.Max(backdropSize.x, backdropSize.z));
@@ -516,7 +520,17 @@ internal sealed class MinimapView
 
     private void SetSharedBackdropVisible(bool visible)
     {
-        SetRenderers(_sharedBackdrop, visible);
+        // Only the renderers that were on are hidden and shown again, so one the map had off
+        // stays off.
+        if (visible)
+        {
+            SetRenderers(_hiddenBackdrop, true);
+            _hiddenBackdrop.Clear();
+            return;
+        }
+
+        _hiddenBackdrop.AddRange(_sharedBackdrop.FindAll(renderer => renderer != null && renderer.enabled));
+        SetRenderers(_sharedBackdrop, false);
     }
 
     private void ApplyColorOverrides()

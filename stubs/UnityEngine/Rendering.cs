@@ -52,11 +52,16 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The axis-aligned world box around the local box carried through the transform.</summary>
+        /// <summary>The axis-aligned world box around the local box carried through the transform; empty while the renderer is off or its GameObject inactive.</summary>
         public Bounds bounds
         {
             get
             {
+                if (!enabled || !gameObject.activeInHierarchy)
+                {
+                    return default;
+                }
+
                 var local = localBounds;
                 var world = new Bounds(transform.TransformPoint(local.min), Vector3.zero);
                 for (var corner = 1; corner < 8; corner++)
@@ -264,8 +269,12 @@ namespace UnityEngine
         /// <summary>The texture this camera draws into: its target while one is set.</summary>
         public RenderTexture activeTexture => targetTexture;
 
+        /// <summary>Copies the other camera's settings, and its transform and layer as the engine does.</summary>
         public void CopyFrom(Camera other)
         {
+            transform.position = other.transform.position;
+            transform.rotation = other.transform.rotation;
+            gameObject.layer = other.gameObject.layer;
             orthographic = other.orthographic;
             orthographicSize = other.orthographicSize;
             aspect = other.aspect;

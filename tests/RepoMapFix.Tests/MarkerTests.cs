@@ -87,6 +87,11 @@ namespace RepoMapFix.Tests
             Check.Near(Cyan, active.GetComponentsInChildren<SpriteRenderer>().Single(r => r.name == "Icon").color);
             Assert.All(active.GetComponentsInChildren<SpriteRenderer>(), r => Assert.True(r.enabled));
             Assert.All(idle.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name != "Icon"), r => Assert.False(r.enabled));
+
+            // A point that is destroyed takes its marker with it at the next scan.
+            Object.Destroy(Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).First(p => p.name == "Extraction Point 2"));
+            game.Play("frames 70");
+            Assert.Same(idle, Assert.Single(Game.Named<Transform>("RepoMapFix Extraction Marker")));
         }
 
         [Fact]

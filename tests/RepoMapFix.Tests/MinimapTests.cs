@@ -57,6 +57,8 @@ namespace RepoMapFix.Tests
             Assert.Equal(800, camera.targetTexture.width);
             Assert.Equal(4, camera.targetTexture.antiAliasing);
             Assert.NotSame(MapCamera.targetTexture, camera.targetTexture);
+            // Its own backdrop is widened to the view: zoom 6 on a 10-unit plate gives 6 * 2 * 1.8 / 10.
+            Assert.Equal(2.16f, Game.Named<Transform>("Minimap Background").Single().localScale.x, 4);
 
             game.Play("set ミニマップ 北向きに固定 true", "set ミニマップ 表示方式 ステージ全体を固定表示", "frames 1");
 
@@ -100,6 +102,12 @@ namespace RepoMapFix.Tests
             var arrow = game.ScreenLine("Player Graphic pos");
             Assert.Contains("colour=RGBA(1.000, 0.550, 0.100, 1.000) enabled=True | in minimap:", arrow);
             Assert.EndsWith("colour=RGBA(1.000, 1.000, 1.000, 1.000) enabled=True", arrow.TrimEnd());
+
+            // A backdrop renderer the map has off stays off after the minimap's render.
+            var fog = Game.Named<Renderer>("Fog").Single();
+            fog.enabled = false;
+            game.Play("frames 1");
+            Assert.False(fog.enabled);
         }
 
         [Fact]
@@ -165,6 +173,12 @@ namespace RepoMapFix.Tests
             game.Play("set ミニマップ 表示位置 右下", "frames 1");
             Assert.Equal(new Vector2(20f, -20f), HealthUI.instance.showPosition);
             Assert.Equal(new Vector2(-20f, -70f), GoalUI.instance.showPosition);
+
+            // A lost panel tracked ahead of a live one on the same side leaves the live one where it was.
+            game.Play("set ミニマップ 表示位置 右上", "frames 1");
+            Object.Destroy(HaulUI.instance.gameObject);
+            game.Play("frames 1");
+            Assert.Equal(new Vector2(-20f, -200f), GoalUI.instance.showPosition);
         }
 
         [Fact]
