@@ -529,7 +529,14 @@ internal sealed class MinimapView
             return;
         }
 
-        _hiddenBackdrop.AddRange(_sharedBackdrop.FindAll(renderer => renderer != null && renderer.enabled));
+        foreach (var renderer in _sharedBackdrop)
+        {
+            if (renderer != null && renderer.enabled)
+            {
+                _hiddenBackdrop.Add(renderer);
+            }
+        }
+
         SetRenderers(_sharedBackdrop, false);
     }
 
